@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
+using PelraLor;
 
 internal sealed class PetControlPanel : IDisposable {
     [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "ReleaseCapture")]

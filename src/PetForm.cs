@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Threading;
 using System.Runtime.InteropServices;
 using Timer = System.Windows.Forms.Timer;
+using PelraLor;
 
 internal sealed class PetForm : Form {
     private static readonly Color TransparentKeyColor = Color.Magenta;
