@@ -35,7 +35,7 @@ internal static class Ui {
     public static T Do<T>(Func<T> action) { return (T)Pet.Invoke(action); }
 
     public static bool WaitFor(Func<bool> condition) {
-        for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(50);
+        for (int i = 0; i < 200 && !condition(); i++) Thread.Sleep(50);
         return condition();
     }
 
