@@ -288,7 +288,7 @@ internal sealed class PetForm : Form {
             Point p = Cursor.Position; int dx = p.X - DragStart.X, dy = p.Y - DragStart.Y; Location = new Point(FormStart.X + dx, FormStart.Y + dy);
             // Moves of more than 2 px show the walk-right row (1) or walk-left row (2). This never
             // happens while crying, in work mode, or during a broadcast.
-            if (!WorkStudy && CurrentMood != 3 && LiveMonitor.ActiveRow == 0 && (Row < 9 || Row > 11) && Math.Abs(dx) > 2) SetState(dx > 0 ? 1 : 2);
+            if (!WorkStudy && CurrentMood != 3 && LiveMonitor.ActiveRow == 0 && (Row < 9 || Row > 11) && Math.Abs(dx) > 2 && (Row != (dx > 0 ? 1 : 2) || OneShot != 0)) SetState(dx > 0 ? 1 : 2);
         }
     }
     internal static bool IsAutostartEnabled() {

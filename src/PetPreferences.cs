@@ -337,7 +337,7 @@ internal static class PetPreferences
         {
             Watching = watching;
             LastWatchHeartbeatUtcTicks = nowUtc.Ticks;
-            LastUpdateUtcTicks = nowUtc.Ticks;
+            LastUpdateUtcTicks = Math.Max(LastUpdateUtcTicks, nowUtc.Ticks);
             Save();
         }
     }

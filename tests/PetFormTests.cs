@@ -1,5 +1,8 @@
 using System;
+using System.Drawing;
 using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
 using PelraLor;
 using Xunit;
 
@@ -53,6 +56,28 @@ public class PetFormTests {
                 Ui.Pet.SelectState(row, 0);
                 Assert.Equal(labels[row], Ui.CloudValue("currentState"));
             }
+        });
+    }
+
+    [Fact]
+    public void DraggingWalksThroughTheRowsFrames() {
+        MethodInfo down = typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance);
+        MethodInfo move = typeof(Control).GetMethod("OnMouseMove", BindingFlags.NonPublic | BindingFlags.Instance);
+        MethodInfo animate = typeof(PetForm).GetMethod("Animate", BindingFlags.NonPublic | BindingFlags.Instance);
+        FieldInfo frame = typeof(PetForm).GetField("Frame", BindingFlags.NonPublic | BindingFlags.Instance);
+        Action<int> dragTo = x => { Cursor.Position = new Point(x, 300); move.Invoke(Ui.Pet, new object[] { new MouseEventArgs(MouseButtons.Left, 0, 0, 0, 0) }); };
+        Ui.Do(() => {
+            LiveMonitor.SetEnabled(false);
+            PetPreferences.ActivityValue = 100;
+            Ui.Pet.RefreshActivityFromLedger();
+            Ui.Pet.SelectState(0, 0);
+            Cursor.Position = new Point(300, 300);
+            down.Invoke(Ui.Pet, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) });
+            dragTo(320);
+            animate.Invoke(Ui.Pet, null);
+            dragTo(340);
+            Assert.Equal(1, Ui.Pet.CurrentRow);
+            Assert.Equal(1, (int)frame.GetValue(Ui.Pet));
         });
     }
 }

@@ -38,7 +38,7 @@ internal static class LiveMonitor {
  public static string StatusText{get{lock(Gate){
    if(!EnabledValue)return "自动检测已关闭";
    if(LoginRequired)return "请先在 Edge 登录小红书";
-   if(LastError.Length>0)return "本机检测服务未启动";
+   if(LastError.Length>0&&(Listener==null||!Listener.IsListening))return "本机检测服务未启动";
    // A heartbeat older than 3 minutes counts as disconnected even if earlier status values are
    // still held.
    if(LastHeartbeat==DateTime.MinValue||DateTime.Now-LastHeartbeat>TimeSpan.FromMinutes(3))return BrowserStartupMessage.Length>0?BrowserStartupMessage:"Edge 扩展未连接，请确认扩展已启用";
