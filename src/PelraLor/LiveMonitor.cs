@@ -12,7 +12,7 @@ namespace PelraLor {
 /// Shared state is guarded by Gate.
 /// </summary>
 internal static class LiveMonitor {
- private const int Port=18773, MaxDirectBytes=8192;
+ private const int Port=18773, MaxBodyLength=8192;
  private static readonly string SettingsPath=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"PelraLor","live-monitor.json");
  private static readonly object Gate=new object();
  private const string UidPhone="10000000001", UidComputer="10000000002";
@@ -79,8 +79,8 @@ internal static class LiveMonitor {
    PhoneLiveUrl="";
    ComputerLiveUrl="";
    SelectedLiveRow=0;
-   SaveSettings();
-  }else SaveSettings();
+  }
+  SaveSettings();
   // Resetting the launch bookkeeping means the next enable tries a hidden start again and skips
   // the 60-second wait.
   if(!enabled){BrowserStartupMessage="";LastBrowserLaunchUtc=DateTime.MinValue;BackgroundLaunchAttempted=false;}}
@@ -155,7 +155,7 @@ internal static class LiveMonitor {
    string raw=reader.ReadToEnd();
    // Raw is counted in characters after reading the whole body, so the 8192 limit bounds what is
    // parsed, not what is read.
-   if(raw.Length>MaxDirectBytes){response.StatusCode=413;response.Close();return;}
+   if(raw.Length>MaxBodyLength){response.StatusCode=413;response.Close();return;}
    data=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(raw);
   }
   // Any accepted POST, including plain /heartbeat, refreshes the heartbeat used for connection
