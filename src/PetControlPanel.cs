@@ -43,7 +43,7 @@ internal sealed class PetControlPanel : IDisposable {
     private ProgressBar ActivityBar;
     private readonly DispatcherTimer StatusTimer;
     private readonly DispatcherTimer SaveTimer;
-    private bool Settings;
+    private bool ShowingSettings;
     private bool Disposing;
     private int Category;
     private readonly List<Action> ColorUpdates = new List<Action>();
@@ -121,7 +121,7 @@ internal sealed class PetControlPanel : IDisposable {
         header.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         Heading = Text("小葵与豆豆", 25, true);
         header.Children.Add(Heading);
-        Navigation = MakeButton("设置", () => { Settings = !Settings; Build(); });
+        Navigation = MakeButton("设置", () => { ShowingSettings = !ShowingSettings; Build(); });
         Grid.SetColumn(Navigation, 1);
         header.Children.Add(Navigation);
         Button close = MakeButton("关闭", () => Window.Hide());
@@ -261,16 +261,16 @@ internal sealed class PetControlPanel : IDisposable {
     }
 
     private Button MakeButton(string title, Action click) {
-        FrameworkElementFactory bFactory = new FrameworkElementFactory(typeof(Border));
-        bFactory.SetValue(Border.CornerRadiusProperty, new CornerRadius(20));
-        bFactory.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
-        bFactory.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(Control.BorderBrushProperty));
-        bFactory.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(Control.BorderThicknessProperty));
-        bFactory.SetValue(Border.PaddingProperty, new Thickness(14, 9, 14, 9));
+        FrameworkElementFactory borderFactory = new FrameworkElementFactory(typeof(Border));
+        borderFactory.SetValue(Border.CornerRadiusProperty, new CornerRadius(20));
+        borderFactory.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
+        borderFactory.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(Control.BorderBrushProperty));
+        borderFactory.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(Control.BorderThicknessProperty));
+        borderFactory.SetValue(Border.PaddingProperty, new Thickness(14, 9, 14, 9));
         FrameworkElementFactory presenter = new FrameworkElementFactory(typeof(ContentPresenter));
         presenter.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
         presenter.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
-        bFactory.AppendChild(presenter);
+        borderFactory.AppendChild(presenter);
         Button button = new Button {
             Content = title,
             Foreground = Ink,
@@ -278,7 +278,7 @@ internal sealed class PetControlPanel : IDisposable {
             Margin = new Thickness(3, 3, 3, 8),
             MinHeight = 40,
             Cursor = Cursors.Hand,
-            Template = new ControlTemplate(typeof(Button)) { VisualTree = bFactory }
+            Template = new ControlTemplate(typeof(Button)) { VisualTree = borderFactory }
         };
         button.BorderBrush = Accent;
         button.BorderThickness = new Thickness(1);
@@ -349,10 +349,10 @@ internal sealed class PetControlPanel : IDisposable {
         MonitorStatus = null;
         SyncStatus = null;
         ActivityBar = null;
-        Heading.Text = Settings ? "桌宠设置" : "小葵与豆豆";
+        Heading.Text = ShowingSettings ? "桌宠设置" : "小葵与豆豆";
         Heading.Foreground = Ink;
-        Navigation.Content = Settings ? "返回" : "设置";
-        if (Settings) BuildSettings(); else BuildHome();
+        Navigation.Content = ShowingSettings ? "返回" : "设置";
+        if (ShowingSettings) BuildSettings(); else BuildHome();
         // These are recorded after building so that UpdateStatus only rebuilds the page when the
         // mood or live row changes later.
         LastMood = Pet.ActiveMood;
@@ -578,7 +578,7 @@ internal sealed class PetControlPanel : IDisposable {
         if (IsDisposed) return;
         int liveRow = LiveMonitor.ActiveRow;
         // 情绪或直播状态发生变化时重建主页。
-        if (!Settings && (LastMood != Pet.ActiveMood || LastLive != liveRow)) {
+        if (!ShowingSettings && (LastMood != Pet.ActiveMood || LastLive != liveRow)) {
             // The category is reset only when the live row changes. A change of mood alone keeps
             // the category the user picked.
             if (LastLive != liveRow) Category = liveRow != 0 ? 2 : (Pet.WorkStudyEnabled ? 1 : 0);
